@@ -73,7 +73,7 @@ namespace SqlAnalyzer
             catch (Exception Ex)
             {
                 this.LastOperationResult = Ex.Message;
-                Cnn.Close();
+                Cnn?.Close();
                 return false;
             }
         }
