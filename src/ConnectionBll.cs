@@ -139,8 +139,8 @@ namespace SqlAnalyzer
                 if (ServicesController.Status.Equals(ServiceControllerStatus.Stopped) | ServicesController.Status.Equals(ServiceControllerStatus.StopPending))
                 {
                     ServicesController.Start();
-                    // Blocks without a timeout until the service reports Running.
-                    ServicesController.WaitForStatus(ServiceControllerStatus.Running);
+                    // Waits up to a minute for Running; a timeout is recorded.
+                    ServicesController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
                 }
             }
             catch (Exception ex)

@@ -37,10 +37,10 @@ namespace System.ServiceProcess
             Key(true).SetValue("Status", (int)ServiceControllerStatus.Running);
         }
 
-        public void WaitForStatus(ServiceControllerStatus status)
+        public void WaitForStatus(ServiceControllerStatus status, TimeSpan timeout)
         {
-            while (Status != status)
-                Thread.Sleep(100);
+            if (!SpinWait.SpinUntil(() => Status == status, timeout))
+                throw new TimeoutException();
         }
     }
 }
