@@ -161,6 +161,7 @@ namespace SqlAnalyzer
                 else
                 {
                     string[] InstalledInstances = (string[])RSQL.GetValue("InstalledInstances");
+                    RSQL.Close();
                     // A missing InstalledInstances value makes the cast yield null, so this loop
                     // throws and the method returns null.
                     foreach (string IS in InstalledInstances)
