@@ -105,14 +105,12 @@ namespace SqlAnalyzer
         {
             // Null or empty falls back to the default instance service name.
             myServiceName = string.IsNullOrEmpty(myServiceName) ? "MSSQLServer" : myServiceName;
-            string serviceStatus;
             ServiceController SQLSvr = new ServiceController(myServiceName);
             try
             {
-                serviceStatus = SQLSvr.Status.ToString();
                 // Compares the enum name, so only ServiceControllerStatus.Running counts as
                 // active; a missing service throws from Status and also yields false.
-                if (serviceStatus == "Running")
+                if (SQLSvr.Status.ToString() == "Running")
                 {
                     return true;
                 }
