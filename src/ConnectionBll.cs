@@ -116,7 +116,7 @@ namespace SqlAnalyzer
                 }
                 else
                 {
-                    return false; ;
+                    return false;
                 }
             }
             catch (Exception ex)
