@@ -29,7 +29,7 @@ namespace System.ServiceProcess
 
         public ServiceControllerStatus Status
         {
-            get { return (ServiceControllerStatus)(int)Key(false).GetValue("Status", 1); }
+            get { return (ServiceControllerStatus)Key(false).GetValue("Status", ServiceControllerStatus.Stopped); }
         }
 
         public void Start()
